@@ -156,13 +156,14 @@ internal sealed class MainForm : Form
 
     private async Task RenewAnonymousLeaseAsync(CancellationToken cancellationToken)
     {
-        // The lease is only replaced after the tunnel accepts the renewed one.
+        // The renewed lease is kept before the tunnel takes it, because the server has already
+        // retired the old renewal token.
         var currentLease = lease ?? throw new InvalidOperationException("No active lease");
         using var api = new AnonymousVpnApi(VpnBaseUrl());
         var renewed = await api.RenewLeaseAsync(currentLease, cancellationToken);
+        lease = renewed;
         await (controller ?? throw new InvalidOperationException("No active tunnel"))
             .ReplaceAsync(keyPair ?? throw new InvalidOperationException("No active key"), renewed, cancellationToken);
-        lease = renewed;
         statusLabel.Text = $"Ansluten – anonym lease förnyad till {renewed.ExpiresAt.ToLocalTime():HH:mm}";
     }
 

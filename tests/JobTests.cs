@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace GalreLix.Vpn.Windows.Tests;
@@ -56,6 +58,10 @@ public sealed class JobTests : IDisposable
         WaitFor(form, "anonym lease förnyad till");
         Assert.Contains("portal lease renewed", Log);
         Assert.Contains("tunnel galrelix replaced", Log);
+        // A tunnel that fails after the server renewed must not cost the lease its new renewal token.
+        ((Process)Field(Field(form, "controller"), "process")).Kill();
+        WaitFor(form, "Förnyelse misslyckades");
+        WaitUntil(() => Regex.Matches(Log, "portal lease renewed").Count == 3, "a retry with the new token", 45);
     }, "LEASE_SECONDS=300");
 
     [Fact]
@@ -185,15 +191,18 @@ public sealed class JobTests : IDisposable
     private static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
+    private static object Field(object owner, string name) =>
+        owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
     private static void Click(Form form, string text) =>
         All(form).OfType<Button>().Single(button => button.Text == text).PerformClick();
 
     private static void WaitFor(Form form, string status) =>
         WaitUntil(() => All(form).OfType<Label>().Any(label => label.Text.Contains(status)), status);
 
-    private static void WaitUntil(Func<bool> done, string what)
+    private static void WaitUntil(Func<bool> done, string what, int seconds = 30)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
         {
             Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
